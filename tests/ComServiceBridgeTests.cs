@@ -25,7 +25,7 @@ namespace KactusBridge.Tests
         {
             server = new StandInAppServer(log);
             server.Start(0);
-            bridge = Connect("ana", "secreto", out int code, out object data, out string error);
+            bridge = Connect("ana", "secreto", out _, out _, out _);
         }
 
         public void Dispose()

@@ -1,7 +1,6 @@
 // Stand-in for the interop assembly of the client's data-provider type library (the Midas
 // IAppServer interface), which no registry serves. It holds only the members that
 // ComServiceBridge implements.
-using System;
 
 namespace Midas
 {
