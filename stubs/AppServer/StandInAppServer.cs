@@ -44,8 +44,7 @@ namespace AppServerStub
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            TcpListener started = listener;
-            Task.Run(() => AcceptLoop(started));
+            _ = AcceptLoop(listener);
         }
 
         /// <summary>
@@ -117,12 +116,9 @@ namespace AppServerStub
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
             {
                 // The client dropped the connection or Stop closed it.
-            }
-            catch (ObjectDisposedException)
-            {
             }
             finally
             {
