@@ -36,25 +36,28 @@ namespace KactusBridge
         /// <summary>
         /// Rebuilds the channel from the saved arguments, then replays the last login. The channel
         /// contract requires a session, so a new channel needs a fresh login before any retry. A
-        /// login result of 1 is raised as a COMException carrying the server text.
+        /// login result of 1, or a login that could not reach the server (its output is the integer
+        /// 0), is raised as a COMException carrying its text.
         /// </summary>
         void InicializaServer()
         {
             // Needs a prior Set_Appserver and ProgramLogin; with neither, g_data_in is null and
             // the login cast yields null data.
             Set_Appserver(g_valueA, g_valueB);
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
                 throw new COMException(g_Txterror);
         }
 
         /// <summary>
-        /// Replaces the channel without closing the previous one; the arguments are kept for
-        /// reconnection.
+        /// Aborts the previous channel, which is not used again, and replaces it; the arguments are
+        /// kept for reconnection.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IBridgeService>(valueA, valueB).Channel;
         }
 
@@ -309,8 +312,8 @@ namespace KactusBridge
                 object[] p_data_in1 = (object[])p_data_in;
                 object[] p_data_out1 = new object[] { };
                 // Transport failures are not raised here. They return 0 with the text in
-                // p_txtError, so InicializaServer's check for 1 never sees them and a retry
-                // proceeds on the new channel.
+                // p_txtError and the integer 0 as output, which InicializaServer also treats as a
+                // failed login.
                 int intval = com.ProgramLogin(p_data_in1, out p_data_out1, out p_txtError);
                 p_data_out = p_data_out1;
                 return intval;
@@ -554,8 +557,8 @@ namespace KactusBridge
         {
         }
         /// <summary>
-        /// A faulted channel must be aborted, because Close on a faulted channel throws. Only the
-        /// current channel is released; channels replaced by Set_Appserver are not.
+        /// A faulted channel must be aborted, because Close on a faulted channel throws. Channels
+        /// replaced by Set_Appserver were already aborted there.
         /// </summary>
         public void Dispose()
         {
