@@ -81,14 +81,14 @@ namespace KactusBridge
                 // Server-side faults are not retried; their text is passed through as-is.
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ce)
+            catch (CommunicationException)
             {
                 // If ErrorCount was not set before the retry, the retry assigns it.
                 InicializaServer();
                 object obj = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                 return obj == null ? DBNull.Value : obj;
             }
-            catch (TimeoutException te)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object obj = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -133,13 +133,13 @@ namespace KactusBridge
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ce)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object obj=com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arr, ref OwnerData);
                 Params = ""; return obj;
             }
-            catch (TimeoutException te)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object obj = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arr, ref OwnerData);
@@ -175,7 +175,7 @@ namespace KactusBridge
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ce)
+            catch (CommunicationException)
             {
                 // Only communication failures are retried here; timeouts report the inactivity
                 // message instead.
@@ -204,7 +204,7 @@ namespace KactusBridge
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ce)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -229,7 +229,7 @@ namespace KactusBridge
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ce)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -254,7 +254,7 @@ namespace KactusBridge
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ce)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -525,7 +525,7 @@ namespace KactusBridge
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException ce)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object[] pDataINt = (object[])pDataIN;
@@ -534,7 +534,7 @@ namespace KactusBridge
                 pDataOUT = pDataOUTt;
                 return intval;
             }
-            catch (TimeoutException te)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 object[] pDataINt = (object[])pDataIN;
