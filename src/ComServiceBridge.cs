@@ -31,8 +31,8 @@ namespace KactusBridge
         /// </summary>
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_host;
+        string g_port;
         /// <summary>
         /// Rebuilds the channel from the saved arguments, then replays the last login. The channel
         /// contract requires a session, so a new channel needs a fresh login before any retry. A
@@ -43,7 +43,7 @@ namespace KactusBridge
         {
             // Needs a prior Set_Appserver and ProgramLogin; with neither, g_data_in is null and
             // the login cast yields null data.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
                 throw new COMException(g_Txterror);
         }
@@ -52,13 +52,13 @@ namespace KactusBridge
         /// Aborts the previous channel, which is not used again, and replaces it; the arguments are
         /// kept for reconnection.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<IBridgeService>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IBridgeService>(host, port).Channel;
         }
 
         #region Midas.IAppServer Members

@@ -5,15 +5,15 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Creates the session channel to the app server: valueA is its host and valueB its port. The
-    /// service listens at net.tcp://host:port/ followed by the contract's name.
+    /// Creates the session channel to the app server, which listens at net.tcp://host:port/
+    /// followed by the contract's name.
     /// </summary>
     public class ServiceWrapper<T>
     {
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             var factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+                new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name));
             Channel = factory.CreateChannel();
         }
 
