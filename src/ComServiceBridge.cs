@@ -23,7 +23,7 @@ namespace KactusBridge
         /// (surfaced as COMException) until Set_Appserver has run.
         /// </summary>
         private IBridgeService com;
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string InactivityMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
         object g_data_in;
         /// <summary>
         /// The fields below hold the last connection and login arguments so InicializaServer can
@@ -186,7 +186,7 @@ namespace KactusBridge
             {
                 // Timeouts are reported as an inactivity expiry: the exception type name followed
                 // by the fixed message.
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -211,7 +211,7 @@ namespace KactusBridge
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -236,7 +236,7 @@ namespace KactusBridge
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -261,7 +261,7 @@ namespace KactusBridge
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -288,7 +288,7 @@ namespace KactusBridge
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -369,11 +369,11 @@ namespace KactusBridge
             catch (CommunicationException ce)
             {
                 // No retry here; connection loss reports the inactivity message.
-                throw new COMException(ce.GetType().FullName + Message);
+                throw new COMException(ce.GetType().FullName + InactivityMessage);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + Message);
+                throw new COMException(te.GetType().FullName + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -393,11 +393,11 @@ namespace KactusBridge
             }
             catch (CommunicationException ce)
             {
-                throw new COMException(ce.GetType().FullName + "  " + Message);
+                throw new COMException(ce.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -417,11 +417,11 @@ namespace KactusBridge
             }
             catch (CommunicationException ce)
             {
-                throw new COMException(ce.GetType().FullName + "  " + Message);
+                throw new COMException(ce.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -444,11 +444,11 @@ namespace KactusBridge
             }
             catch (CommunicationException ce)
             {
-                throw new COMException(ce.GetType().FullName + "  " + Message);
+                throw new COMException(ce.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -470,11 +470,11 @@ namespace KactusBridge
             }
             catch (CommunicationException ce)
             {
-                throw new COMException(ce.GetType().FullName + "  " + Message);
+                throw new COMException(ce.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
@@ -495,11 +495,11 @@ namespace KactusBridge
             }
             catch (CommunicationException ce)
             {
-                throw new COMException(ce.GetType().FullName + "  " + Message);
+                throw new COMException(ce.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException te)
             {
-                throw new COMException(te.GetType().FullName + "  " + Message);
+                throw new COMException(te.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception e)
             {
