@@ -113,8 +113,7 @@ namespace KactusBridge
                 Params = "";
 
             object[] arr;
-            // The DBNull check is always true here because DBNull was already replaced above.
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
                 arr = (object[])Params;
             else
             {
