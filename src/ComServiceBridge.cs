@@ -460,8 +460,7 @@ namespace KactusBridge
             try
             {
                 object[] pDataINt = (object[])pDataIN;
-                int intval = com.GenerarRMT(pDataINt);
-                return intval;
+                return com.GenerarRMT(pDataINt);
             }
             catch (FaultException fe)
             {
