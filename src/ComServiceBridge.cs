@@ -487,9 +487,9 @@ namespace KactusBridge
                 object[] pDataINt = (object[])pDataIN;
                 com.AsignaEmpresa(pDataINt);
             }
-                catch (FaultException fe)
+            catch (FaultException fe)
             {
-                    throw new COMException(fe.Message);
+                throw new COMException(fe.Message);
             }
             catch (CommunicationException ce)
             {
@@ -549,7 +549,7 @@ namespace KactusBridge
         
         #endregion
         /// <summary>
-        /// Subscribed nowhere in the shown code; it has no effect.
+        /// Subscribed nowhere; it has no effect.
         /// </summary>
         private void OnChannelFaulted(object sender, EventArgs e)
         {
